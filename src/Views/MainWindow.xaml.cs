@@ -186,6 +186,7 @@ public partial class MainWindow : IRecipient<ExceptionOccurredMessage>, IRecipie
             catch (System.Exception e)
             {
                 MessageBox.Show(this, e.Message, "Exception", MessageBoxButton.OK, MessageBoxImage.Error);
+                _persistentTemperatureSensorSets.Clear();
                 // Returns without showing the selection, leaving ChosenSensor unset.
                 return;
             }
