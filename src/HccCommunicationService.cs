@@ -15,10 +15,15 @@ namespace HccServiceTool;
 internal class HccCommunicationService : IHccCommunicationService
 {
     /// <summary>
-    /// Kept open across calls so repeated TCP commands reuse one connection; replaced only once it
-    /// reports not connected.
+    /// Kept open across calls so repeated TCP commands reuse one connection; replaced once it
+    /// reports not connected or another address is asked for.
     /// </summary>
     private TcpClient? _client;
+
+    /// <summary>
+    /// The address that _client is connected to
+    /// </summary>
+    private string? _clientAddress;
 
     /// <inheritdoc />
     public async Task<string> RequestGenericAsync(string uri)
@@ -65,10 +70,15 @@ internal class HccCommunicationService : IHccCommunicationService
     {
         return await Task.Run<byte[]>(() =>
         {
-            // A new address is ignored while an existing connection is still connected.
-            if (_client == null || !_client.Connected)
+            // A new address or a lost connection replaces the client; the stream belongs to the
+            // client and stays open with it.
+            if (_client == null || !_client.Connected || _clientAddress != ipAddress)
+            {
+                _client?.Dispose();
                 _client = new TcpClient(ipAddress, 12012);
-            using NetworkStream stream = _client.GetStream();
+                _clientAddress = ipAddress;
+            }
+            NetworkStream stream = _client.GetStream();
             // Only the first two bytes are sent: command character and number.
             byte[] command = new byte[8];
             command[0] = (byte)cmd;

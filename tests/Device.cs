@@ -9,12 +9,13 @@ using System.Threading.Tasks;
 namespace HccServiceTool.Tests;
 
 /// <summary>
-/// Plays the device: accepts one connection on 127.0.0.1, reads the request, answers with the
-/// given bytes and closes, as the service reads until the device closes.
+/// Plays the device: accepts one connection on 127.0.0.1, then, as many times as asked, reads a
+/// request and answers with the given bytes, and closes, as the service reads until the device
+/// closes. Returns the requests, one after the other.
 /// </summary>
 internal static class Device
 {
-    public static Task<byte[]> ServeAsync(int port, byte[] reply, Func<byte[], bool> requestComplete)
+    public static Task<byte[]> ServeAsync(int port, byte[] reply, Func<byte[], bool> requestComplete, int exchanges = 1)
     {
         var listener = new TcpListener(IPAddress.Loopback, port);
         listener.Start();
@@ -23,19 +24,27 @@ internal static class Device
             try
             {
                 using TcpClient client = await listener.AcceptTcpClientAsync();
+                // A second connection is refused.
+                listener.Stop();
                 NetworkStream stream = client.GetStream();
-                var request = new MemoryStream();
+                var requests = new MemoryStream();
                 var buffer = new byte[4096];
-                while (!requestComplete(request.ToArray()))
+                for (int i = 0; i < exchanges; i++)
                 {
-                    int read = await stream.ReadAsync(buffer);
-                    if (read == 0)
-                        break;
-                    request.Write(buffer, 0, read);
+                    var request = new MemoryStream();
+                    while (!requestComplete(request.ToArray()))
+                    {
+                        int read = await stream.ReadAsync(buffer);
+                        if (read == 0)
+                            break;
+                        request.Write(buffer, 0, read);
+                    }
+
+                    await stream.WriteAsync(reply);
+                    requests.Write(request.ToArray());
                 }
 
-                await stream.WriteAsync(reply);
-                return request.ToArray();
+                return requests.ToArray();
             }
             finally
             {

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using Xunit;
@@ -59,13 +60,15 @@ public class HccCommunicationServiceTests
     }
 
     [Fact]
-    public async Task SendTcpCommandSendsCommandAndNumberToPort12012()
+    public async Task SendTcpCommandKeepsOneConnectionToPort12012PerAddress()
     {
-        for (byte nr = 17; nr <= 18; nr++)
-        {
-            Task<byte[]> device = Device.ServeAsync(12012, new byte[] { 1, 2, 3 }, d => d.Length >= 2);
-            Assert.Equal(new byte[] { 1, 2, 3 }, await _service.SendTcpCommandAndReceiveResponse("127.0.0.1", 'B', nr));
-            Assert.Equal(new byte[] { (byte)'B', nr }, await device);
-        }
+        byte[] reply = { 1, 2, 3 };
+        Task<byte[]> device = Device.ServeAsync(12012, reply, d => d.Length >= 2, 2);
+        Assert.Equal(reply, await _service.SendTcpCommandAndReceiveResponse("127.0.0.1", 'B', 17));
+        Assert.Equal(reply, await _service.SendTcpCommandAndReceiveResponse("127.0.0.1", 'B', 18));
+        Assert.Equal(new byte[] { (byte)'B', 17, (byte)'B', 18 }, await device);
+
+        // Another device gets its own connection, not the kept one: nothing listens on 127.0.0.2.
+        await Assert.ThrowsAnyAsync<SocketException>(() => _service.SendTcpCommandAndReceiveResponse("127.0.0.2", 'B', 19));
     }
 }
