@@ -213,7 +213,8 @@ namespace HccServiceTool.ViewModels
 
         private DispatcherTimer? _dispatcherTimer = null;
         /// <summary>
-        /// This counts failed connect attempts in the tick handler.
+        /// This counts failed connect attempts in the tick handler since the last successful one
+        /// or the last unselect.
         /// </summary>
         private int _dispatcherTimerErrors = 0;
 
@@ -349,6 +350,7 @@ namespace HccServiceTool.ViewModels
                 _dispatcherTimer.Stop();
                 _dispatcherTimer = null;
             }
+            _dispatcherTimerErrors = 0;
         }
 
         /// <summary>
@@ -491,20 +493,27 @@ namespace HccServiceTool.ViewModels
             // "1 DATA.LOG 2048" gives Name "DATA.LOG" and Size 2048. A name containing a space
             // yields more than three fields and is skipped. The list is cleared only after the
             // reply arrives, so a failed request leaves the old entries.
-            var response = await hccCommunicationService.RequestGenericAsync("http://" + SelectedHccDevice.IpAddress + "/system/status/dir_sd");
-            RemoteSdCardFileInfos.Clear();
-            var entries = response.Split("\r");
-            foreach (var entry in entries)
+            try
             {
-                var parts = entry.Trim().Split(" ", StringSplitOptions.RemoveEmptyEntries);
-                if (parts.Length != 3) continue;
-                if (!Extensions.IsNumeric(parts[0])) continue;
-                var fileinfo = new RemoteFileInfo
+                var response = await hccCommunicationService.RequestGenericAsync("http://" + SelectedHccDevice.IpAddress + "/system/status/dir_sd");
+                RemoteSdCardFileInfos.Clear();
+                var entries = response.Split("\r");
+                foreach (var entry in entries)
                 {
-                    Name = parts[1],
-                    Size = int.Parse(parts[2]),
-                };
-                RemoteSdCardFileInfos.Add(fileinfo);
+                    var parts = entry.Trim().Split(" ", StringSplitOptions.RemoveEmptyEntries);
+                    if (parts.Length != 3) continue;
+                    if (!Extensions.IsNumeric(parts[0])) continue;
+                    var fileinfo = new RemoteFileInfo
+                    {
+                        Name = parts[1],
+                        Size = int.Parse(parts[2]),
+                    };
+                    RemoteSdCardFileInfos.Add(fileinfo);
+                }
+            }
+            catch (Exception ex)
+            {
+                WeakReferenceMessenger.Default.Send(new ExceptionOccurredMessage(ex));
             }
         }
 
@@ -569,11 +578,11 @@ namespace HccServiceTool.ViewModels
                 SetApplicationIdle();
             }
 
-            HccRefreshFlash();
+            await HccRefreshFlash();
         }
 
         [RelayCommand]
-        private async void HccRefreshFlash()
+        private async Task HccRefreshFlash()
         {
             if (SelectedHccDevice == null) return;
 
@@ -581,20 +590,27 @@ namespace HccServiceTool.ViewModels
 
             // The flash listing uses the same format and rules as the SD card listing in
             // HccRefreshSdCard.
-            var response = await hccCommunicationService.RequestGenericAsync("http://" + SelectedHccDevice.IpAddress + "/system/status/dir_flash");
-            RemoteFlashFileInfos.Clear();
-            var entries = response.Split("\r");
-            foreach (var entry in entries)
+            try
             {
-                var parts = entry.Trim().Split(" ", StringSplitOptions.RemoveEmptyEntries);
-                if (parts.Length != 3) continue;
-                if (!Extensions.IsNumeric(parts[0])) continue;
-                var fileinfo = new RemoteFileInfo
+                var response = await hccCommunicationService.RequestGenericAsync("http://" + SelectedHccDevice.IpAddress + "/system/status/dir_flash");
+                RemoteFlashFileInfos.Clear();
+                var entries = response.Split("\r");
+                foreach (var entry in entries)
                 {
-                    Name = parts[1],
-                    Size = int.Parse(parts[2]),
-                };
-                RemoteFlashFileInfos.Add(fileinfo);
+                    var parts = entry.Trim().Split(" ", StringSplitOptions.RemoveEmptyEntries);
+                    if (parts.Length != 3) continue;
+                    if (!Extensions.IsNumeric(parts[0])) continue;
+                    var fileinfo = new RemoteFileInfo
+                    {
+                        Name = parts[1],
+                        Size = int.Parse(parts[2]),
+                    };
+                    RemoteFlashFileInfos.Add(fileinfo);
+                }
+            }
+            catch (Exception ex)
+            {
+                WeakReferenceMessenger.Default.Send(new ExceptionOccurredMessage(ex));
             }
         }
 
@@ -619,7 +635,7 @@ namespace HccServiceTool.ViewModels
                 SetApplicationIdle();
             }
 
-            HccRefreshFlash();
+            await HccRefreshFlash();
         }
 
         [RelayCommand]
@@ -655,7 +671,7 @@ namespace HccServiceTool.ViewModels
                 SetApplicationIdle();
             }
 
-            HccRefreshFlash();
+            await HccRefreshFlash();
         }
 
         [RelayCommand]
@@ -680,7 +696,7 @@ namespace HccServiceTool.ViewModels
                 SetApplicationIdle();
             }
 
-            HccRefreshFlash();
+            await HccRefreshFlash();
         }
 
         /// <summary>
@@ -790,6 +806,7 @@ namespace HccServiceTool.ViewModels
                     {
                         SetApplicationIdle();
                         IsDeviceSelected = false;
+                        return;
                     }
 
                     HccSoftwareVersion = subparts[1];
@@ -807,10 +824,12 @@ namespace HccServiceTool.ViewModels
                     // Reset control buttons to initial state
                     SetApplicationIdle();
                     IsDeviceSelected = false;
+                    return;
                 }
 
                 // The live values are polled every 0.5 s. UnselectDevice stops and drops this
-                // timer.
+                // timer, and a reload replaces it.
+                _dispatcherTimer?.Stop();
                 _dispatcherTimer = new DispatcherTimer
                 {
                     Interval = TimeSpan.FromSeconds(0.5)
@@ -840,17 +859,19 @@ namespace HccServiceTool.ViewModels
             if (SelectedHccDevice == null) return;
             if (CurrentTabIndex != 0) return;
 
-            // A new TcpClient is created whenever the current one is not connected. ConnectAsync
-            // is waited on synchronously for up to 2000 ms, on the UI thread.
+            // A new TcpClient replaces the current one whenever it is not connected. ConnectAsync
+            // is waited on synchronously for up to 2000 ms, on the UI thread; a refused connect
+            // counts as a failed attempt, as a timeout does.
             if (!_client.Connected)
             {
+                _client.Dispose();
                 _client = new TcpClient();
                 var task = _client.ConnectAsync(SelectedHccDevice.IpAddress, 12012);
-                if (!task.Wait(2000))
+                if (!task.ContinueWith(_ => { }).Wait(2000) || !task.IsCompletedSuccessfully)
                 {
                     _dispatcherTimerErrors++;
                     // The count has to exceed 3, so the device is unselected on the fourth failed
-                    // connect attempt. Unselecting also stops this timer.
+                    // connect attempt in a row. Unselecting also stops this timer.
                     if (_dispatcherTimerErrors > 3)
                     {
                         UnselectDevice();
@@ -861,6 +882,7 @@ namespace HccServiceTool.ViewModels
                 // holds up a tick for about 2 s per call at most.
                 _client.SendTimeout = 2000;
                 _client.ReceiveTimeout = 2000;
+                _dispatcherTimerErrors = 0;
             }
 
             try
@@ -940,7 +962,14 @@ namespace HccServiceTool.ViewModels
                 if (!byte.TryParse(paramStr, out byte paramInt)) return;
 
                 var hccCommunicationService = App.Current.Services.GetRequiredService<IHccCommunicationService>();
-                await hccCommunicationService.SendTcpCommandAndReceiveResponse(SelectedHccDevice.IpAddress, cc, paramInt);
+                try
+                {
+                    await hccCommunicationService.SendTcpCommandAndReceiveResponse(SelectedHccDevice.IpAddress, cc, paramInt);
+                }
+                catch (Exception ex)
+                {
+                    WeakReferenceMessenger.Default.Send(new ExceptionOccurredMessage(ex));
+                }
             }
         }
 
@@ -1187,46 +1216,57 @@ namespace HccServiceTool.ViewModels
 
             UpdatePackagePath = openFileDialog.FileName;
 
-            using var zip = File.OpenRead(UpdatePackagePath);
-            using var archive = new ZipArchive(zip, ZipArchiveMode.Read);
-            foreach (var entry in archive.Entries)
+            try
             {
-                using var stream = entry.Open();
-                using var ms = new MemoryStream();
-                stream.CopyTo(ms);
-                var content = ms.ToArray();
+                using var zip = File.OpenRead(UpdatePackagePath);
+                using var archive = new ZipArchive(zip, ZipArchiveMode.Read);
+                foreach (var entry in archive.Entries)
+                {
+                    using var stream = entry.Open();
+                    using var ms = new MemoryStream();
+                    stream.CopyTo(ms);
+                    var content = ms.ToArray();
 
-                var ufile = new UpdatePackageFile
-                {
-                    Name = entry.Name,
-                    Content = content
-                };
+                    var ufile = new UpdatePackageFile
+                    {
+                        Name = entry.Name,
+                        Content = content
+                    };
 
-                if (ufile.Name.EndsWith(".bin", StringComparison.InvariantCultureIgnoreCase))
-                {
-                    updatePackage.ControllerFirmware = ufile;
+                    if (ufile.Name.EndsWith(".bin", StringComparison.InvariantCultureIgnoreCase))
+                    {
+                        updatePackage.ControllerFirmware = ufile;
+                    }
+                    else if (ufile.Name.EndsWith(".df", StringComparison.InvariantCultureIgnoreCase))
+                    {
+                        updatePackage.DisplayFirmware = ufile;
+                    }
+                    else if (ufile.Name.EndsWith(".kvr", StringComparison.InvariantCultureIgnoreCase) || ufile.Name.EndsWith(".kvd", StringComparison.InvariantCultureIgnoreCase))
+                    {
+                        updatePackage.CalibrationCurves.Add(ufile);
+                    }
+                    else if (ufile.Name == "ReleaseNotes_EN.txt")
+                    {
+                        updatePackage.ReleaseNotes = ufile;
+                        updatePackage.ReleaseNotesContent = Encoding.UTF8.GetString(ufile.Content);
+                    }
+                    else if (ufile.Name.EndsWith(".txt", StringComparison.InvariantCultureIgnoreCase))
+                    {
+                        updatePackage.Texts.Add(ufile);
+                    }
+                    else
+                    {
+                        updatePackage.Misc.Add(ufile);
+                    }
                 }
-                else if (ufile.Name.EndsWith(".df", StringComparison.InvariantCultureIgnoreCase))
-                {
-                    updatePackage.DisplayFirmware = ufile;
-                }
-                else if (ufile.Name.EndsWith(".kvr", StringComparison.InvariantCultureIgnoreCase) || ufile.Name.EndsWith(".kvd", StringComparison.InvariantCultureIgnoreCase))
-                {
-                    updatePackage.CalibrationCurves.Add(ufile);
-                }
-                else if (ufile.Name == "ReleaseNotes_EN.txt")
-                {
-                    updatePackage.ReleaseNotes = ufile;
-                    updatePackage.ReleaseNotesContent = Encoding.UTF8.GetString(ufile.Content);
-                }
-                else if (ufile.Name.EndsWith(".txt", StringComparison.InvariantCultureIgnoreCase))
-                {
-                    updatePackage.Texts.Add(ufile);
-                }
-                else
-                {
-                    updatePackage.Misc.Add(ufile);
-                }
+            }
+            catch (Exception ex)
+            {
+                // A file that cannot be read as a ZIP leaves no path and an empty package, as a
+                // cancelled dialog does.
+                WeakReferenceMessenger.Default.Send(new ExceptionOccurredMessage(ex));
+                UpdatePackagePath = "";
+                updatePackage = new UpdatePackage();
             }
             SelectedUpdatePackage = updatePackage;
         }
@@ -1580,7 +1620,7 @@ namespace HccServiceTool.ViewModels
 
         /// <summary>
         /// Empty or whitespace-only input sends nothing; otherwise the text is appended to the
-        /// query as typed.
+        /// query, URL-encoded.
         /// </summary>
         [RelayCommand()]
         private async void HccSetSerialHcc()
@@ -1596,7 +1636,7 @@ namespace HccServiceTool.ViewModels
             if (!string.IsNullOrWhiteSpace(msg.SelectedText))
             {
                 // We should never get here if the given text consists of only whitespaces
-                var uri = "http://" + SelectedHccDevice.IpAddress + "/system/set?serial_no_hcc=" + msg.SelectedText;
+                var uri = "http://" + SelectedHccDevice.IpAddress + "/system/set?serial_no_hcc=" + Uri.EscapeDataString(msg.SelectedText);
 
                 var hccCommunicationService = App.Current.Services.GetRequiredService<IHccCommunicationService>();
                 try
@@ -1649,7 +1689,7 @@ namespace HccServiceTool.ViewModels
             if (!string.IsNullOrWhiteSpace(msg.SelectedText))
             {
                 // We should never get here if the given text consists of only whitespaces
-                var uri = $"http://{SelectedHccDevice.IpAddress}/system/set?serial_no_cbx{idx}={msg.SelectedText}";
+                var uri = $"http://{SelectedHccDevice.IpAddress}/system/set?serial_no_cbx{idx}={Uri.EscapeDataString(msg.SelectedText)}";
 
                 var hccCommunicationService = App.Current.Services.GetRequiredService<IHccCommunicationService>();
                 try
@@ -1680,7 +1720,7 @@ namespace HccServiceTool.ViewModels
             if (!string.IsNullOrWhiteSpace(msg.SelectedText))
             {
                 // We should never get here if the given text consists of only whitespaces
-                var uri = $"http://{SelectedHccDevice.IpAddress}/system/set?serial_no_pur{idx}={msg.SelectedText}";
+                var uri = $"http://{SelectedHccDevice.IpAddress}/system/set?serial_no_pur{idx}={Uri.EscapeDataString(msg.SelectedText)}";
 
                 var hccCommunicationService = App.Current.Services.GetRequiredService<IHccCommunicationService>();
                 try
@@ -1708,7 +1748,7 @@ namespace HccServiceTool.ViewModels
             if (!string.IsNullOrWhiteSpace(msg.SelectedText))
             {
                 // We should never get here if the given text consists of only whitespaces
-                var uri = "http://" + SelectedHccDevice.IpAddress + "/system/set?system_name=" + msg.SelectedText;
+                var uri = "http://" + SelectedHccDevice.IpAddress + "/system/set?system_name=" + Uri.EscapeDataString(msg.SelectedText);
 
                 var hccCommunicationService = App.Current.Services.GetRequiredService<IHccCommunicationService>();
                 try
@@ -1760,7 +1800,7 @@ namespace HccServiceTool.ViewModels
         {
             if (SelectedHccDevice == null) return;
 
-            HccRefreshFlashCommand.Execute(null);
+            await HccRefreshFlashCommand.ExecuteAsync(null);
             if (!RemoteFlashFileInfos.Any(d => d.Name == "samv71fw.bin"))
             {
                 WeakReferenceMessenger.Default.Send(new WarningMessage("No firmware found on device"));
@@ -1788,7 +1828,7 @@ namespace HccServiceTool.ViewModels
         {
             if (SelectedHccDevice == null) return;
 
-            HccRefreshFlashCommand.Execute(null);
+            await HccRefreshFlashCommand.ExecuteAsync(null);
             if (!RemoteFlashFileInfos.Any(d => d.Name == "hcc2xx.df"))
             {
                 WeakReferenceMessenger.Default.Send(new WarningMessage("No display update found on device"));
@@ -1815,7 +1855,7 @@ namespace HccServiceTool.ViewModels
         {
             if (SelectedHccDevice == null) return;
 
-            HccRefreshFlashCommand.Execute(null);
+            await HccRefreshFlashCommand.ExecuteAsync(null);
             if (!RemoteFlashFileInfos.Any(d => d.Name == "samv71fw.bin"))
             {
                 WeakReferenceMessenger.Default.Send(new WarningMessage("No firmware found on device"));
@@ -1850,8 +1890,7 @@ namespace HccServiceTool.ViewModels
 
             if (value == 0)
             {
-                var t = Task.Run(async () => { await UpdateDeviceControlPage(); });
-                t.Wait();
+                _ = UpdateDeviceControlPage();
             }
         }
     }
