@@ -154,7 +154,8 @@ public partial class MainWindow : IRecipient<ExceptionOccurredMessage>, IRecipie
                     return;
 
                 // Only the first worksheet is read.
-                IXLWorksheet? ws = new XLWorkbook(dialog.FileName).Worksheet(1);
+                using var workbook = new XLWorkbook(dialog.FileName);
+                IXLWorksheet? ws = workbook.Worksheet(1);
 
                 int row = 1;
                 XLCellValue id = ws.Cell(row, 1).Value;
@@ -166,8 +167,9 @@ public partial class MainWindow : IRecipient<ExceptionOccurredMessage>, IRecipie
                     throw new System.Exception("Invalid header in file");
 
                 row++;
+                // Runs to the last used row, so rows after blank ones are read too.
                 // ReSharper disable once ForCanBeConvertedToForeach
-                for (int i = row; i <= ws.RowsUsed().Count(); i++)
+                for (int i = row; i <= ws.LastRowUsed()!.RowNumber(); i++)
                 {
                     IXLRow? xlRow = ws.Row(i);
                     if (xlRow.IsEmpty())
