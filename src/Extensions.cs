@@ -42,7 +42,7 @@ namespace HccServiceTool
             if (pattern.Length > data.Length)
                 return -1;
 
-            //2. loop for each byte and look for
+            // loop for each byte and look for
             // possible match at that byte offset
             long loopEnd = data.Length - pattern.Length + 1;
             // The last start is data.Length - pattern.Length, so data[i + j] never reads past the
