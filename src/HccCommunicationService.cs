@@ -68,7 +68,7 @@ internal class HccCommunicationService : IHccCommunicationService
     /// <inheritdoc />
     public async Task<byte[]> SendTcpCommandAndReceiveResponse(string ipAddress, char cmd, byte nr)
     {
-        return await Task.Run<byte[]>(() =>
+        return await Task.Run(() =>
         {
             // A new address or a lost connection replaces the client; the stream belongs to the
             // client and stays open with it.

@@ -379,7 +379,7 @@ namespace HccServiceTool.ViewModels
                     }
 
                     // Additional IP check
-                    if (!System.Net.IPAddress.TryParse(SelectedHccDeviceManualText, out var ipaddress))
+                    if (!System.Net.IPAddress.TryParse(SelectedHccDeviceManualText, out _))
                     {
                         IsSelectingDevice = false;
                         return;
@@ -1776,9 +1776,9 @@ namespace HccServiceTool.ViewModels
             };
             WeakReferenceMessenger.Default.Send(msg);
             // The type check rejects null as well as any item that is not an HccLanguage.
-            if ((msg.SelectedItem != null) && msg.SelectedItem is HccLanguage)
+            if (msg.SelectedItem is HccLanguage language)
             {
-                var uri = "http://" + SelectedHccDevice.IpAddress + "/system/set?language=" + ((HccLanguage)msg.SelectedItem).Code;
+                var uri = "http://" + SelectedHccDevice.IpAddress + "/system/set?language=" + language.Code;
 
                 var hccCommunicationService = App.Current.Services.GetRequiredService<IHccCommunicationService>();
                 try

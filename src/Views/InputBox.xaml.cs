@@ -70,14 +70,13 @@ namespace HccServiceTool.Views
 
         private void SetTextValidationFailed()
         {
-            // MarkInvalid needs a rule instance to attach the error to; it only shows the error
-            // state.
-            DummyValidationRule tmpDummyValidationRule = new DummyValidationRule();
             BindingExpression? be = TbText.GetBindingExpression(TextBox.TextProperty);
             // Without the SelectedText binding there is no expression and no error is shown.
             if (be != null)
             {
-                ValidationError ve = new ValidationError(tmpDummyValidationRule, be, "Invalid characters in string", null);
+                // MarkInvalid needs a rule instance to attach the error to; it only shows the error
+                // state.
+                ValidationError ve = new ValidationError(new DummyValidationRule(), be, "Invalid characters in string", null);
                 System.Windows.Controls.Validation.MarkInvalid(be, ve);
             }
         }
