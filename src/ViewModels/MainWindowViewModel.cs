@@ -798,10 +798,10 @@ namespace HccServiceTool.ViewModels
                 // [1] software version, [2] compile date, [3] system name, [4] serial number, [5]
                 // cryopump, [6] bootloader version. Field 0 holds the text starting with "HCC2xx"
                 // and is not used.
-                var parts = resultText.Split("\r\n", StringSplitOptions.RemoveEmptyEntries).FirstOrDefault(d => d.StartsWith("HCC2xx"));
-                if (parts != null)
+                var identityLine = resultText.Split("\r\n", StringSplitOptions.RemoveEmptyEntries).FirstOrDefault(d => d.StartsWith("HCC2xx"));
+                if (identityLine != null)
                 {
-                    var subparts = parts.Split(" - ");
+                    var subparts = identityLine.Split(" - ");
                     if (subparts.Length < 7)
                     {
                         SetApplicationIdle();
@@ -952,19 +952,19 @@ namespace HccServiceTool.ViewModels
         {
             if (SelectedHccDevice == null) return;
 
-            var cc = param[0];
-            if (cc == 'B')
+            var cmd = param[0];
+            if (cmd == 'B')
             {
                 // Parameter comes in form: "B0", "B1", ..., "B255"
                 var paramStr = param.Remove(0, 1);
                 if (string.IsNullOrEmpty(paramStr)) return;
 
-                if (!byte.TryParse(paramStr, out byte paramInt)) return;
+                if (!byte.TryParse(paramStr, out byte nr)) return;
 
                 var hccCommunicationService = App.Current.Services.GetRequiredService<IHccCommunicationService>();
                 try
                 {
-                    await hccCommunicationService.SendTcpCommandAndReceiveResponse(SelectedHccDevice.IpAddress, cc, paramInt);
+                    await hccCommunicationService.SendTcpCommandAndReceiveResponse(SelectedHccDevice.IpAddress, cmd, nr);
                 }
                 catch (Exception ex)
                 {
@@ -1028,10 +1028,10 @@ namespace HccServiceTool.ViewModels
                         var m = rx.Match(result);
                         if (m.Success)
                         {
-                            if (int.TryParse(m.Groups[1].Captures[0].Value, out int result2))
+                            if (int.TryParse(m.Groups[1].Captures[0].Value, out int memoryBusy))
                             {
                                 IsProgressBarIndeterminate = false;
-                                CurrentProgressBarValue = 1000 - result2;
+                                CurrentProgressBarValue = 1000 - memoryBusy;
                             }
                         }
                     }
@@ -1293,14 +1293,14 @@ namespace HccServiceTool.ViewModels
                 var hccCommunicationService = App.Current.Services.GetRequiredService<IHccCommunicationService>();
                 var uri = "http://" + SelectedHccDevice.IpAddress + "/ping";
                 var response = await hccCommunicationService.RequestGenericAsync(uri);
-                var parts = response.Split("\r\n", StringSplitOptions.RemoveEmptyEntries).FirstOrDefault(d => d.StartsWith("HCC2xx"));
+                var identityLine = response.Split("\r\n", StringSplitOptions.RemoveEmptyEntries).FirstOrDefault(d => d.StartsWith("HCC2xx"));
 
-                if (string.IsNullOrWhiteSpace(parts))
+                if (string.IsNullOrWhiteSpace(identityLine))
                 {
                     throw new Exception("Couldn't determine device/bootloader version");
                 }
 
-                var subparts = parts.Split(" - ");
+                var subparts = identityLine.Split(" - ");
                 if (subparts.Length < 7)
                 {
                     throw new Exception("Couldn't determine device/bootloader version or bootloader version too old");

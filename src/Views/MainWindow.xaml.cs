@@ -175,14 +175,14 @@ public partial class MainWindow : IRecipient<ExceptionOccurredMessage>, IRecipie
                     if (xlRow.IsEmpty())
                         continue;
 
-                    var obj = new TemperatureSensorSet();
-                    obj.Name = xlRow.Cell(1).Value.ToString();
+                    var sensorSet = new TemperatureSensorSet();
+                    sensorSet.Name = xlRow.Cell(1).Value.ToString();
                     // GetNumber throws for a non-numeric cell; the catch then shows the error and
                     // the whole load is dropped.
-                    obj.Resistance77K = xlRow.Cell(2).Value.GetNumber();
-                    obj.Resistance297K = xlRow.Cell(3).Value.GetNumber();
+                    sensorSet.Resistance77K = xlRow.Cell(2).Value.GetNumber();
+                    sensorSet.Resistance297K = xlRow.Cell(3).Value.GetNumber();
 
-                    _persistentTemperatureSensorSets.Add(obj);
+                    _persistentTemperatureSensorSets.Add(sensorSet);
                 }
             }
             catch (System.Exception e)
